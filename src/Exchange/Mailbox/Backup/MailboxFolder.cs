@@ -26,9 +26,8 @@ namespace Exchange.Mailbox.Backup
         {
             get
             {
-                // A numeric count is not a string, so this yields null unless the value arrives as
-                // text.
-                return m_Result.Members["ItemsInFolder"].Value as string;
+                // Exchange sends the count as a number, so it is turned into text here.
+                return m_Result.Members["ItemsInFolder"].Value?.ToString();
             }
         }
 
