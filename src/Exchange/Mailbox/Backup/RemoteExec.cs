@@ -242,10 +242,10 @@ namespace Exchange.Mailbox.Backup
 
         public IList<MailboxRequest> CreateIncrementalBackupRequestWithExcludeFilter(string MailboxName, string ExcludeFolders, string StorePath, DateTime from, DateTime to, ref string ExectedCommand)
         {
-            // ContentFilter bounds are exclusive on both ends: items received exactly at from or
-            // to are skipped.
+            // ContentFilter bounds are inclusive on both ends: items received exactly at from or
+            // to are backed up.
             ExectedCommand = "New-MailboxExportRequest -Mailbox " + QuoteArgument(MailboxName) +
-                              " -ContentFilter {(Received -gt \"" + from.ToString(DateTimeFormat) + "\") -and (Received -lt \"" + to.ToString(DateTimeFormat) + "\")}" +
+                              " -ContentFilter {(Received -ge \"" + from.ToString(DateTimeFormat) + "\") -and (Received -le \"" + to.ToString(DateTimeFormat) + "\")}" +
                               " -FilePath " + QuoteArgument(StorePath) + " -ExcludeFolders";
 
             ExectedCommand = FormatExcludeFilter(ExectedCommand, ExcludeFolders);
@@ -263,7 +263,7 @@ namespace Exchange.Mailbox.Backup
         public IList<MailboxRequest> CreateIncrementalBackupRequestIncludeWithFilter(string MailboxName, string IncludeFolders, string StorePath, DateTime from, DateTime to, ref string ExectedCommand)
         {
             ExectedCommand = "New-MailboxExportRequest -Mailbox " + QuoteArgument(MailboxName) +
-                              " -ContentFilter {(Received -gt \"" + from.ToString(DateTimeFormat) + "\") -and (Received -lt \"" + to.ToString(DateTimeFormat) + "\")}" +
+                              " -ContentFilter {(Received -ge \"" + from.ToString(DateTimeFormat) + "\") -and (Received -le \"" + to.ToString(DateTimeFormat) + "\")}" +
                               " -FilePath " + QuoteArgument(StorePath) + " -IncludeFolders";
             
             ExectedCommand = FormatExcludeFilter(ExectedCommand, IncludeFolders);
@@ -280,7 +280,7 @@ namespace Exchange.Mailbox.Backup
         public IList<MailboxRequest> CreateIncrementalBackupRequest(string MailboxName, string StorePath, DateTime from, DateTime to, ref string ExectedCommand)
         {
             ExectedCommand = "New-MailboxExportRequest -Mailbox "+ QuoteArgument(MailboxName) + 
-                              " -ContentFilter {(Received -gt \"" + from.ToString(DateTimeFormat) + "\") -and (Received -lt \"" + to.ToString(DateTimeFormat) + "\")}" +
+                              " -ContentFilter {(Received -ge \"" + from.ToString(DateTimeFormat) + "\") -and (Received -le \"" + to.ToString(DateTimeFormat) + "\")}" +
                               " -FilePath " + QuoteArgument(StorePath);
             
             var result = ExecExchangeCommand(ExectedCommand);
