@@ -1,4 +1,7 @@
+using System;
+using System.IO;
 using Exchange.Mailbox.Backup;
+using RemoteExchangePS.Stubs;
 using Xunit;
 
 namespace RemoteExchangePS.Tests
@@ -14,6 +17,17 @@ namespace RemoteExchangePS.Tests
             var cred = RemoteExec.CreateCredencials(@"CORP\admin", "s3cret");
             Assert.Equal(@"CORP\admin", cred.UserName);
             Assert.Equal("s3cret", cred.GetNetworkCredential().Password);
+        }
+
+        [Fact]
+        public void CloseConnectionsClosesBothSessions()
+        {
+            RemoteExec exec = StandInServer.Connect(Path.Combine(AppContext.BaseDirectory, "store.json"));
+
+            exec.CloseConnections();
+
+            Assert.ThrowsAny<Exception>(() => exec.GetExchangeServers());
+            Assert.ThrowsAny<Exception>(() => exec.GetDirBackupFolder(AppContext.BaseDirectory));
         }
 
         [Fact]
