@@ -1,6 +1,7 @@
 # Stand-in for what the Windows server offers over plain PowerShell that PowerShell on Linux lacks:
-# WMI's Win32_Share class, reached as ([WMICLASS]"WIN32_Share").Create(path, name, type). Shares
-# are recorded in this session only; nothing is shared on a network.
+# WMI's Win32_Share class, reached as ([WMICLASS]"WIN32_Share").Create(path, name, type) and as
+# Get-WmiObject -Class Win32_Share. Shares are recorded in this session only; nothing is shared on
+# a network.
 $script:Shares = [System.Collections.Generic.List[object]]::new()
 
 class WmiClass {
@@ -19,3 +20,8 @@ class WmiClass {
 }
 
 [psobject].Assembly.GetType('System.Management.Automation.TypeAccelerators')::Add('WMICLASS', [WmiClass])
+
+function Get-WmiObject([string]$Class) {
+    if ($Class -ne 'Win32_Share') { Write-Error "The class '$Class' isn't offered by this stand-in."; return }
+    $script:Shares
+}

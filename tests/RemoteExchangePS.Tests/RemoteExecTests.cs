@@ -162,12 +162,16 @@ namespace RemoteExchangePS.Tests
         }
 
         [Fact]
-        public void ShareFolderGivesWin32ShareCodes()
+        public void ShareFolderGivesWin32ShareCodesAndTheShareIsListed()
         {
             string folder = Directory.CreateDirectory(Path.Combine(m_Folder, "O'Neil backups")).FullName;
 
             Assert.Equal(0, m_Exec.ShareFolder(folder, "Backups"));
             Assert.Equal(22, m_Exec.ShareFolder(m_Folder, "Backups"));
+
+            var share = Assert.Single(m_Exec.GetSharedFolders());
+            Assert.Equal("Backups", share.Name);
+            Assert.Equal(folder, share.Path);
         }
 
         [Fact]

@@ -58,6 +58,7 @@ namespace Exchange.Mailbox.Backup
         private const string RmoveExportRequest = @"Remove-MailboxExportRequest -Identity {0} -Confirm:$false";
         private const string RmoveImportRequest = @"Remove-MailboxImportRequest -Identity {0} -Confirm:$false";
         private const string GetMailboxFolders = @"Get-MailboxFolderStatistics {0}";
+        private const string GetWin32Shares = @"Get-WmiObject -Class Win32_Share";
 
         #endregion
 
@@ -357,6 +358,18 @@ namespace Exchange.Mailbox.Backup
                 lMailboxFolder.Add(new MailboxFolder(res));
 
             return lMailboxFolder;
+        }
+
+        public IList<SharedFolder> GetSharedFolders()
+        {
+            var result = ExecPWshellCommand(GetWin32Shares);
+
+            List<SharedFolder> lSharedFolder = new List<SharedFolder>();
+
+            foreach (PSObject share in result)
+                lSharedFolder.Add(new SharedFolder(share));
+
+            return lSharedFolder;
         }
 
         public IList<MailboxRequest> GetAllRestoreRequest()
