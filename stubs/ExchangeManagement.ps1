@@ -88,7 +88,7 @@ function Get-Mailbox([string]$Server) {
 function Get-MailboxFolderStatistics([string]$Identity) {
     $mailbox = Find-Mailbox $Identity
     if (-not $mailbox) { return }
-    @($mailbox.items) | Where-Object { $_ } | Group-Object folder | ForEach-Object {
+    $mailbox.items | Group-Object folder | ForEach-Object {
         $size = ($_.Group | Measure-Object size -Sum).Sum
         [pscustomobject]@{ Name = $_.Name; ItemsInFolder = [int]$_.Count; FolderSize = Format-Size $size }
     }
@@ -108,7 +108,7 @@ function New-MailboxImportRequest([string]$Mailbox, [string]$FilePath, [string[]
     if (-not $found) { return }
     if (-not (Test-Path -LiteralPath $FilePath -PathType Leaf)) { Write-Error "The file '$FilePath' couldn't be found."; return }
     $items = Get-Content -LiteralPath $FilePath -Raw | ConvertFrom-Json
-    $found.items = @($found.items | Where-Object { $_ }) + @(Select-Items $items $IncludeFolders $ExcludeFolders)
+    $found.items = @($found.items) + @(Select-Items $items $IncludeFolders $ExcludeFolders)
     Add-Request $script:ImportRequests $found $FilePath
 }
 
