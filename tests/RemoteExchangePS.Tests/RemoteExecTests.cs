@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using Exchange.Mailbox.Backup;
@@ -120,8 +121,17 @@ namespace RemoteExchangePS.Tests
         [Fact]
         public void IncrementalBackupHoldsTheRangeWithBothBounds()
         {
-            m_Exec.CreateIncrementalBackupRequest("jdoe", Pst("jdoe"), From, To, ref m_Command);
-            Assert.Contains("(Received -ge \"" + From.ToString(RemoteExec.DateTimeFormat) + "\")", m_Command);
+            CultureInfo culture = CultureInfo.CurrentCulture;
+            CultureInfo.CurrentCulture = new CultureInfo("de-DE");
+            try
+            {
+                m_Exec.CreateIncrementalBackupRequest("jdoe", Pst("jdoe"), From, To, ref m_Command);
+            }
+            finally
+            {
+                CultureInfo.CurrentCulture = culture;
+            }
+            Assert.Contains("(Received -ge \"03/04/2024 09:00:00 AM\") -and (Received -le \"03/06/2024 05:45:00 PM\")", m_Command);
 
             m_Exec.CreateImportBackupRequest("restore", Pst("jdoe"), ref m_Command);
 

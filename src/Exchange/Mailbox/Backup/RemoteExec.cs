@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 using System.Text;
 using System.Management.Automation.Runspaces;
@@ -63,10 +64,10 @@ namespace Exchange.Mailbox.Backup
         #endregion
 
         /// <summary>
-        /// With a 24-hour HH the tt marker still appears, e.g. 03/05/2024 14:30:00 PM; the text is
-        /// embedded in a ContentFilter evaluated by the server.
+        /// A 12-hour time with its AM/PM marker, e.g. 03/05/2024 02:30:00 PM, written with the
+        /// invariant culture; the text is embedded in a ContentFilter evaluated by the server.
         /// </summary>
-        public const string DateTimeFormat = "MM/dd/yyyy HH:mm:ss tt";
+        public const string DateTimeFormat = "MM/dd/yyyy hh:mm:ss tt";
 
         /// <summary>
         /// Both runspaces are opened here and stay open until CloseConnections; a failed Open
@@ -246,7 +247,7 @@ namespace Exchange.Mailbox.Backup
             // ContentFilter bounds are inclusive on both ends: items received exactly at from or
             // to are backed up.
             ExectedCommand = "New-MailboxExportRequest -Mailbox " + QuoteArgument(MailboxName) +
-                              " -ContentFilter {(Received -ge \"" + from.ToString(DateTimeFormat) + "\") -and (Received -le \"" + to.ToString(DateTimeFormat) + "\")}" +
+                              " -ContentFilter {(Received -ge \"" + from.ToString(DateTimeFormat, CultureInfo.InvariantCulture) + "\") -and (Received -le \"" + to.ToString(DateTimeFormat, CultureInfo.InvariantCulture) + "\")}" +
                               " -FilePath " + QuoteArgument(StorePath) + " -ExcludeFolders";
 
             ExectedCommand = FormatExcludeFilter(ExectedCommand, ExcludeFolders);
@@ -264,7 +265,7 @@ namespace Exchange.Mailbox.Backup
         public IList<MailboxRequest> CreateIncrementalBackupRequestIncludeWithFilter(string MailboxName, string IncludeFolders, string StorePath, DateTime from, DateTime to, ref string ExectedCommand)
         {
             ExectedCommand = "New-MailboxExportRequest -Mailbox " + QuoteArgument(MailboxName) +
-                              " -ContentFilter {(Received -ge \"" + from.ToString(DateTimeFormat) + "\") -and (Received -le \"" + to.ToString(DateTimeFormat) + "\")}" +
+                              " -ContentFilter {(Received -ge \"" + from.ToString(DateTimeFormat, CultureInfo.InvariantCulture) + "\") -and (Received -le \"" + to.ToString(DateTimeFormat, CultureInfo.InvariantCulture) + "\")}" +
                               " -FilePath " + QuoteArgument(StorePath) + " -IncludeFolders";
             
             ExectedCommand = FormatExcludeFilter(ExectedCommand, IncludeFolders);
@@ -281,7 +282,7 @@ namespace Exchange.Mailbox.Backup
         public IList<MailboxRequest> CreateIncrementalBackupRequest(string MailboxName, string StorePath, DateTime from, DateTime to, ref string ExectedCommand)
         {
             ExectedCommand = "New-MailboxExportRequest -Mailbox "+ QuoteArgument(MailboxName) + 
-                              " -ContentFilter {(Received -ge \"" + from.ToString(DateTimeFormat) + "\") -and (Received -le \"" + to.ToString(DateTimeFormat) + "\")}" +
+                              " -ContentFilter {(Received -ge \"" + from.ToString(DateTimeFormat, CultureInfo.InvariantCulture) + "\") -and (Received -le \"" + to.ToString(DateTimeFormat, CultureInfo.InvariantCulture) + "\")}" +
                               " -FilePath " + QuoteArgument(StorePath);
             
             var result = ExecExchangeCommand(ExectedCommand);
