@@ -94,7 +94,7 @@ namespace Exchange.Mailbox.Backup
         //2147024830 Invalid parameter.
         //2147024891 Access denied.
         //2147024892 The user does not have a valid profile.
-        //2147749895 The file system is not NTFS.
+        //2147749895 The file system is not NTFS (above int range, so returned as its int bit pattern).
         //8 Restart required
         public int ShareFolder(string localPath, string shareName)
         {
@@ -109,7 +109,7 @@ namespace Exchange.Mailbox.Backup
             int ret = -1;
 
             if (result.Count > 0)
-                ret = int.Parse(result[0].Members["ReturnValue"].Value.ToString());
+                ret = unchecked((int)uint.Parse(result[0].Members["ReturnValue"].Value.ToString()));
 
             return ret;
         }
