@@ -70,8 +70,8 @@ namespace Exchange.Mailbox.Backup
         public const string DateTimeFormat = "MM/dd/yyyy hh:mm:ss tt";
 
         /// <summary>
-        /// Both runspaces are opened here and stay open until CloseConnections; a failed Open
-        /// leaves any earlier runspace open.
+        /// Both runspaces are opened here and stay open until CloseConnections; if the second
+        /// runspace fails, the Exchange runspace is closed again before the error is rethrown.
         /// </summary>
         public RemoteExec(string serverName, string userName, string password)
         {
@@ -80,10 +80,18 @@ namespace Exchange.Mailbox.Backup
             m_ExchangePS.Runspace = m_ExchangeRunSpace;
             m_ExchangeRunSpace.Open();
 
-            m_PowershellRunSpace = GetPowershellRunspace(serverName, userName, password);
-            m_PowershellPS = PowerShell.Create();
-            m_PowershellPS.Runspace = m_PowershellRunSpace;
-            m_PowershellRunSpace.Open(); 
+            try
+            {
+                m_PowershellRunSpace = GetPowershellRunspace(serverName, userName, password);
+                m_PowershellPS = PowerShell.Create();
+                m_PowershellPS.Runspace = m_PowershellRunSpace;
+                m_PowershellRunSpace.Open(); 
+            }
+            catch
+            {
+                m_ExchangeRunSpace.Close();
+                throw;
+            }
         }
 
         //http://msdn.microsoft.com/en-us/library/aa393617.aspx
