@@ -34,7 +34,7 @@ namespace Exchange.Mailbox.Backup
         /// </summary>
         private const string SERVER_URI_TEMPLATE = "http://{0}/powershell?serializationLevel=Full";
 
-        private const string GetExchangeserver = "Get-ExchangeServer";
+        private const string GetExchangeServer = "Get-ExchangeServer";
         private const string GetMailboxDatabase = "Get-MailboxDatabase -Server {0}";
         private const string GetMailbox = @"Get-Mailbox -Server {0}";        
         private const string FullBackupMailbox = @"New-MailboxExportRequest -Mailbox {0} -FilePath {1}";
@@ -56,8 +56,8 @@ namespace Exchange.Mailbox.Backup
 
         private const string DirBackupFolder = @"Get-ChildItem {0}";
 
-        private const string RmoveExportRequest = @"Remove-MailboxExportRequest -Identity {0} -Confirm:$false";
-        private const string RmoveImportRequest = @"Remove-MailboxImportRequest -Identity {0} -Confirm:$false";
+        private const string RemoveExportRequest = @"Remove-MailboxExportRequest -Identity {0} -Confirm:$false";
+        private const string RemoveImportRequest = @"Remove-MailboxImportRequest -Identity {0} -Confirm:$false";
         private const string GetMailboxFolders = @"Get-MailboxFolderStatistics {0}";
         private const string GetWin32Shares = @"Get-WmiObject -Class Win32_Share";
 
@@ -194,7 +194,7 @@ namespace Exchange.Mailbox.Backup
 
         public IList<string> GetExchangeServers()
         {
-            return ExecExchangeCommand(GetExchangeserver, "Name");
+            return ExecExchangeCommand(GetExchangeServer, "Name");
         }
 
         public IList<string> GetMailboxDatabases(string serverName)
@@ -395,12 +395,12 @@ namespace Exchange.Mailbox.Backup
 
         public void RemoveAllBackupRequest(string RequestGuid)
         {
-            ExecExchangeCommand(string.Format(RmoveExportRequest, QuoteArgument(RequestGuid)));
+            ExecExchangeCommand(string.Format(RemoveExportRequest, QuoteArgument(RequestGuid)));
         }
 
         public void RemoveAllImportRequest(string RequestGuid)
         {
-            ExecExchangeCommand(string.Format(RmoveImportRequest, QuoteArgument(RequestGuid)));
+            ExecExchangeCommand(string.Format(RemoveImportRequest, QuoteArgument(RequestGuid)));
         }
 
         public IList<Mailbox> GetMailboxes(string serverName)
