@@ -137,13 +137,13 @@ namespace Exchange.Mailbox.Backup
             if (userName.Length <= 0 || password.Length <= 0)
                 return null;
 
-            SecureString hashedpw = new SecureString();
+            SecureString securePassword = new SecureString();
             foreach (char p in password.ToCharArray())
             {
-                hashedpw.AppendChar(p);
+                securePassword.AppendChar(p);
             }
 
-            return new PSCredential(userName, hashedpw);
+            return new PSCredential(userName, securePassword);
         }
 
         public static Runspace GetPowershellRunspace(PSCredential cred, string serverName)
