@@ -138,7 +138,7 @@ namespace Exchange.Mailbox.Backup
                 return null;
 
             SecureString securePassword = new SecureString();
-            foreach (char p in password.ToCharArray())
+            foreach (char p in password)
             {
                 securePassword.AppendChar(p);
             }
@@ -347,7 +347,7 @@ namespace Exchange.Mailbox.Backup
    
         public IList<MailboxRequest> GetAllBackupRequest()
         {
-            var result = ExecExchangeCommand(string.Format(GetBackupState));
+            var result = ExecExchangeCommand(GetBackupState);
 
             List<MailboxRequest> lRequest = new List<MailboxRequest>();
 
@@ -383,7 +383,7 @@ namespace Exchange.Mailbox.Backup
 
         public IList<MailboxRequest> GetAllRestoreRequest()
         {
-            var result = ExecExchangeCommand(string.Format(GetImportState));
+            var result = ExecExchangeCommand(GetImportState);
 
             List<MailboxRequest> lRequest = new List<MailboxRequest>();
 
@@ -461,9 +461,7 @@ namespace Exchange.Mailbox.Backup
             {
                 // A missing column throws NullReferenceException; a value that is not a string is
                 // added as null.
-                object v = ps.Members[selectColumn].Value;
-
-                ret.Add(v as string);
+                ret.Add(ps.Members[selectColumn].Value as string);
             }
 
             return ret;
